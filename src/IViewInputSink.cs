@@ -1,16 +1,11 @@
 using CommonLib;
-using CommonLib.Auth;
 using CommonLib.IManager;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using CommonLib.Message;
-using CommonLib.PublicFunc;
-using CommonLib.RTP;
 using NetworkLib;
 using System.Net.Sockets;
 
 using LogLib;
-using DataCenterLib;
 namespace DllCsServerMan
 {
     /// <summary>

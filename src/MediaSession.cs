@@ -379,10 +379,6 @@ namespace DllCsServerMan
                 {
                     if (ResObj.m_nCommand == REQ_TYPE.OPEN_SESSION)
                     {
-                        if (ResObj.m_nResCode == RES_TYPE.BUSY)
-                        {
-                            Close();
-                        }
                         sendbuf = MakeResponsePacket(ResObj, MessageType.GwToMan);
                     }
 
@@ -390,6 +386,10 @@ namespace DllCsServerMan
                     {
                         SendPacket sendpkt = new SendPacket(Client, sendbuf);
                         BeginSend(sendpkt, true);
+                        if (ResObj.m_nResCode == RES_TYPE.BUSY)
+                        {
+                            Close();
+                        }
                     }
                 }
                 else
