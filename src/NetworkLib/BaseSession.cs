@@ -194,15 +194,7 @@ namespace NetworkLib
 
             if (bImmediately)
             {
-                try
-                {
-                    Send(packet);
-                    OnSent(packet);
-                }
-                catch (Exception)
-                {
-                    Close();
-                }
+                SendAndNotify(packet);
                 return;
             }
 
@@ -290,16 +282,21 @@ namespace NetworkLib
                     }
                     packet = m_SendQueue.Dequeue();
                 }
+                SendAndNotify(packet);
+            }
+        }
 
-                try
-                {
-                    Send(packet);
-                    OnSent(packet);
-                }
-                catch (Exception)
-                {
-                    Close();
-                }
+        // writes the packet, then OnSent; a failed write closes the session
+        private void SendAndNotify(SendPacket packet)
+        {
+            try
+            {
+                Send(packet);
+                OnSent(packet);
+            }
+            catch (Exception)
+            {
+                Close();
             }
         }
     }
