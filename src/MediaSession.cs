@@ -38,6 +38,9 @@ namespace DllCsServerMan
 
         private List<uint> m_lstDropMID = new List<uint>();
 
+        // a peer only sends requests (login, close): a larger body closes the session
+        private const int MAX_BODY_SIZE = 65536;
+
         // 2021.10.13 - 미디어 게이트웨이가 PVM으로 보내는 linux 전용 프로토콜
         private CS_PACKET_TYPE m_nCsPacketType = CS_PACKET_TYPE.BODY_TYPE_NONE;
         private string m_strProtocolVersion = string.Empty;
@@ -73,7 +76,7 @@ namespace DllCsServerMan
                     return false;
                 }
 
-                if (header.nBodySize < 0 || header.nBodySize > int.MaxValue - nHeaderSize)
+                if (header.nBodySize < 0 || header.nBodySize > MAX_BODY_SIZE)
                 {
                     LogManager.OutputDebugString(1, this, String.Format("[LOG] MediaSession::IsDoneRecvPacket() [IP:Port({0}:{1}), MgUID({2})] : Close by Error body size({3})", strAddress, nPort, m_Uuid, header.nBodySize));
                     Close();
@@ -377,7 +380,7 @@ namespace DllCsServerMan
 
                 if (m_nCsPacketType == CS_PACKET_TYPE.BODY_TYPE_JSON)
                 {
-                    if (ResObj.m_nCommand == REQ_TYPE.OPEN_SESSION)
+                    if (ResObj.m_nCommand == REQ_TYPE.OPEN_SESSION || ResObj.m_nCommand == REQ_TYPE.CLOSE_SESSION)
                     {
                         sendbuf = MakeResponsePacket(ResObj, MessageType.GwToMan);
                     }
@@ -599,7 +602,7 @@ namespace DllCsServerMan
                         }
                     }
                 }
-                else if (m_strProtocolVersion != "1.40.00")
+                else if (m_strProtocolVersion != "1.40.00" && FrmObj != null)
                 {
                     // legay 버전과의 호환성을 위해 유지 
                     CS_MEDIA_HEADER_PACKET mediaHeader = new CS_MEDIA_HEADER_PACKET();

@@ -66,8 +66,11 @@ namespace Tests
             btWrongDelimiter[2] = (byte)'X';
             byte[] btWrongSize = Peer.Packet(CS_PACKET_TYPE.BODY_TYPE_BINARY, REQ_TYPE.CLOSE_SESSION, 1, new byte[0]);
             BitConverter.GetBytes(-1).CopyTo(btWrongSize, 4);
+            // a body larger than any request is not waited for
+            byte[] btTooLarge = Peer.Packet(CS_PACKET_TYPE.BODY_TYPE_BINARY, REQ_TYPE.OPEN_SESSION, 1, new byte[0]);
+            BitConverter.GetBytes(65537).CopyTo(btTooLarge, 4);
 
-            foreach (byte[] btPacket in new[] { btWrongDelimiter, btWrongSize })
+            foreach (byte[] btPacket in new[] { btWrongDelimiter, btWrongSize, btTooLarge })
             {
                 using (Peer peer = new Peer(nPort))
                 {
