@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class JobTests
+    public class MediaSessionTests
     {
         static readonly int EX_SIZE = Marshal.SizeOf(typeof(CS_MEDIA_HEADER_PACKET_EX));
 
