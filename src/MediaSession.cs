@@ -247,9 +247,9 @@ namespace DllCsServerMan
 
         public override void OnBlockSendBuffer()
         {
-            int nTotalSize = m_SendQueue.Count;
+            int nQueueCount = m_SendQueue.Count;
 
-            if (nTotalSize < 120)
+            if (nQueueCount < 120)
                 return;
 
             // SendBuffer를 소모하지 못하면 전송량 부하로 인해 데드락에 빠질 수 있ㅇ므로
@@ -333,8 +333,8 @@ namespace DllCsServerMan
                 }
             }
 
-            g_dwSkip += (uint)(nTotalSize - m_SendQueue.Count);
-            LogManager.OutputDebugString(string.Format("[LOG] MediaSession.OnBlockSendBuffer() : IP({0}), SessID({1}), Queue({2}->{3})", m_strAddress, m_nParentSessID, nTotalSize, m_SendQueue.Count));
+            g_dwSkip += (uint)(nQueueCount - m_SendQueue.Count);
+            LogManager.OutputDebugString(string.Format("[LOG] MediaSession.OnBlockSendBuffer() : IP({0}), SessID({1}), Queue({2}->{3})", m_strAddress, m_nParentSessID, nQueueCount, m_SendQueue.Count));
         }
 
         public void WriteLog(string msg)
@@ -551,7 +551,7 @@ namespace DllCsServerMan
                     {
                         mediaHeader.nXmlExtPktLen = 1;
                         byte[] XMLbyte = MedObj.m_MetaInfo.m_btMetaData;
-                        byte[] nXMLByteLength = GetPacketLength(XMLbyte.Length);
+                        byte[] btXMLByteLength = GetPacketLength(XMLbyte.Length);
 
                         if (FrmObj == null && mediaHeader.nTimeStamp == 0)
                         {
@@ -559,9 +559,9 @@ namespace DllCsServerMan
                             mediaHeader.nMediaType = MEDIA_TYPE.META;
                         }
 
-                        header.nBodySize = nMediaHeaderSize + nMediaSize + nXMLByteLength.Length + XMLbyte.Length;
+                        header.nBodySize = nMediaHeaderSize + nMediaSize + btXMLByteLength.Length + XMLbyte.Length;
 
-                        sendbuf = new byte[nHeaderSize + nMediaHeaderSize + nMediaSize + nXMLByteLength.Length + XMLbyte.Length];
+                        sendbuf = new byte[nHeaderSize + nMediaHeaderSize + nMediaSize + btXMLByteLength.Length + XMLbyte.Length];
 
                         IntPtr ptr1 = Marshal.AllocHGlobal(nHeaderSize);
                         Marshal.StructureToPtr(header, ptr1, false);
@@ -573,12 +573,12 @@ namespace DllCsServerMan
                         Marshal.Copy(ptr2, sendbuf, nHeaderSize, nMediaHeaderSize);
                         Marshal.FreeHGlobal(ptr2);
 
-                        Buffer.BlockCopy(nXMLByteLength, 0, sendbuf, nHeaderSize + nMediaHeaderSize, nXMLByteLength.Length);
-                        Buffer.BlockCopy(XMLbyte, 0, sendbuf, nHeaderSize + nMediaHeaderSize + nXMLByteLength.Length, XMLbyte.Length);
+                        Buffer.BlockCopy(btXMLByteLength, 0, sendbuf, nHeaderSize + nMediaHeaderSize, btXMLByteLength.Length);
+                        Buffer.BlockCopy(XMLbyte, 0, sendbuf, nHeaderSize + nMediaHeaderSize + btXMLByteLength.Length, XMLbyte.Length);
 
                         if (nMediaSize > 0)
                         {
-                            Buffer.BlockCopy(FrmObj.m_btFrame, 0, sendbuf, nHeaderSize + nMediaHeaderSize + nXMLByteLength.Length + XMLbyte.Length, nMediaSize);
+                            Buffer.BlockCopy(FrmObj.m_btFrame, 0, sendbuf, nHeaderSize + nMediaHeaderSize + btXMLByteLength.Length + XMLbyte.Length, nMediaSize);
                         }
                     }
                     else
@@ -716,13 +716,13 @@ namespace DllCsServerMan
             return 0;
         }
 
-        bool IsNeedFrameDrop(uint nUID)
+        bool IsNeedFrameDrop(uint nMediaID)
         {
             lock (m_lstDropMID)
             {
                 foreach (var item in m_lstDropMID)
                 {
-                    if (nUID == item)
+                    if (nMediaID == item)
                         return true;
                 }
 
