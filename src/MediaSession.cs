@@ -743,14 +743,12 @@ namespace DllCsServerMan
             if (!BitConverter.IsLittleEndian)
                 Array.Reverse(bXmlLength);
 
-            int XMLBodyLength = BitConverter.ToInt32(bXmlLength, 0);
-
-            return XMLBodyLength;
+            return BitConverter.ToInt32(bXmlLength, 0);
         }
 
         public STREAM_TYPE nSessType
         {
-            get { return (STREAM_TYPE)(ushort)m_nSessType; }
+            get { return (STREAM_TYPE)m_nSessType; }
             set { m_nSessType = (uint)value; }
         }
 
